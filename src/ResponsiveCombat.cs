@@ -619,13 +619,14 @@ namespace RalneLin.ResponsiveMelee
         internal static float Multiplier => Opt.Reload;
 
         /// <summary>
-        /// Only the three load cast types, while the cast is current; an existing entry blocks
+        /// Only the reload and load casts, while the cast is current; an existing entry blocks
         /// stacking, so Original is never taken from an already-scaled speed. Example: speed 1.0
         /// with Reload 1.5 becomes 1.5.
         /// </summary>
         internal static void Start(Character c, Character.SpellCastType type)
         {
             if (Multiplier == 1f ||
+                type != Character.SpellCastType.Reload &&
                 type != Character.SpellCastType.LoadRuned &&
                 type != Character.SpellCastType.LoadFire &&
                 type != Character.SpellCastType.LoadPyro ||
