@@ -38,12 +38,13 @@ public static class Game
     }
 
     /// <summary>
-    /// An enemy whose ranged hitbox is half a unit above its centre and whose block box is nearer.
+    /// An enemy whose ranged hitbox is half a unit above its centre, with a ranged block box and a
+    /// body box that is not ranged nearer.
     /// </summary>
     public static Character Enemy(Vector3 at)
     {
         var enemy = Character("Enemy", at);
-        enemy.Hitboxes = new[] { Hitbox(enemy, 0.5f, false), Hitbox(enemy, 0.1f, true) };
+        enemy.Hitboxes = new[] { Hitbox(enemy, 0.5f, true, false), Hitbox(enemy, 0.1f, true, true), Hitbox(enemy, 0f, false, false) };
         return enemy;
     }
 
@@ -101,13 +102,13 @@ public static class Game
         return character;
     }
 
-    private static Hitbox Hitbox(Character owner, float height, bool block)
+    private static Hitbox Hitbox(Character owner, float height, bool ranged, bool block)
     {
         var hitbox = new GameObject("Hitbox").AddComponent<Hitbox>();
         hitbox.transform.SetParent(owner.transform, false);
         hitbox.transform.localPosition = new Vector3(0f, height, 0f);
         hitbox.gameObject.AddComponent<Collider>();
-        hitbox.Ranged = !block;
+        hitbox.Ranged = ranged;
         hitbox.BlockBox = block;
         return hitbox;
     }
