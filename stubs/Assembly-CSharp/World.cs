@@ -118,7 +118,7 @@ public class ShootProjectilePistol : ShootProjectile
 
 public class GlobalAudioManager
 {
-    public enum Sounds { NONE, ReloadPistol, BowDraw }
+    public enum Sounds { ReloadPistol, BowDraw }
 
     /// <summary>
     /// The source of each sound, as the caller hands it in.
