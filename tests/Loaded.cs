@@ -12,11 +12,13 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 [CollectionDefinition("Plug-in")]
-public sealed class Loaded : ICollectionFixture<Loaded>
+public sealed class Loaded : ICollectionFixture<Loaded>, IDisposable
 {
+    private readonly string folder;
+
     public Loaded()
     {
-        var folder = Path.Combine(Path.GetTempPath(), "responsive-combat-" + Guid.NewGuid().ToString("N"));
+        folder = Path.Combine(Path.GetTempPath(), "responsive-combat-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         Directory.SetCurrentDirectory(folder);
         ConfigPath = Path.Combine(folder, "BepInEx", "config", "ralnelin.responsivecombat.cfg");
@@ -24,6 +26,8 @@ public sealed class Loaded : ICollectionFixture<Loaded>
     }
 
     public static string ConfigPath { get; private set; }
+
+    public void Dispose() => Directory.Delete(folder, true);
 
     /// <summary>
     /// The line of the config file that holds the key in the section.
