@@ -70,6 +70,39 @@ public static class Game
     }
 
     /// <summary>
+    /// The attack press; once the game takes it, its animation takes the character out of
+    /// locomotion for a frame. Returns whether the game took it.
+    /// </summary>
+    public static bool Swing(LocalCharacterControl control, int type = 0)
+    {
+        var character = control.Character;
+        if (!character.AttackInput(type, 0))
+        {
+            return false;
+        }
+
+        character.InLocomotion = character.NextIsLocomotion = false;
+        Frame(control);
+        return true;
+    }
+
+    /// <summary>
+    /// A hit window opens, a frame passes, and it closes.
+    /// </summary>
+    public static void HitWindow(LocalCharacterControl control)
+    {
+        control.Character.HitStarted(0);
+        Frame(control);
+        control.Character.HitEnded(0);
+    }
+
+    public static void BackInLocomotion(LocalCharacterControl control)
+    {
+        control.Character.InLocomotion = control.Character.NextIsLocomotion = true;
+        Frame(control);
+    }
+
+    /// <summary>
     /// The game's reload sound as its source clip: mono, 44.1 kHz, 102000 samples, with a click
     /// at each of the five centre times the plug-in cuts around.
     /// </summary>

@@ -13,16 +13,11 @@ Game.Load();
 // locomotion.
 var control = Game.Start(Weapon.WeaponType.Sword_1H);
 var player = control.Character;
-player.AttackInput(0, 0);
+Game.Swing(control);
 float swing = player.Animator.GetFloat("AttackSpeed");
-player.InLocomotion = player.NextIsLocomotion = false;
-Game.Frame(control);
-player.HitStarted(0);
-Game.Frame(control);
-player.HitEnded(0);
+Game.HitWindow(control);
 float recovery = player.Animator.GetFloat("AttackSpeed");
-player.InLocomotion = player.NextIsLocomotion = true;
-Game.Frame(control);
+Game.BackInLocomotion(control);
 Console.WriteLine($"Melee: AttackSpeed {swing:F2} in the swing, {recovery:F2} in recovery, {player.Animator.GetFloat("AttackSpeed"):F2} after");
 
 // A pistol reload: the cast starts, the reload sound's effect fires, and the cast ends.

@@ -17,28 +17,11 @@ public sealed class MeleeTests
         player = control.Character;
     }
 
-    /// <summary>
-    /// The press starts an attack, and its animation takes the character out of locomotion.
-    /// </summary>
-    private void Swing(int type = 0)
-    {
-        Assert.True(player.AttackInput(type, 0));
-        player.InLocomotion = player.NextIsLocomotion = false;
-        Game.Frame(control);
-    }
+    private void Swing(int type = 0) => Assert.True(Game.Swing(control, type));
 
-    private void HitWindow()
-    {
-        player.HitStarted(0);
-        Game.Frame(control);
-        player.HitEnded(0);
-    }
+    private void HitWindow() => Game.HitWindow(control);
 
-    private void BackInLocomotion()
-    {
-        player.InLocomotion = player.NextIsLocomotion = true;
-        Game.Frame(control);
-    }
+    private void BackInLocomotion() => Game.BackInLocomotion(control);
 
     [Fact]
     public void SwingSpeedsUpAndRecoveryIsPutBackInLocomotion()

@@ -29,7 +29,7 @@ namespace UnityEngine
         /// </summary>
         public bool GetData(float[] data, int offsetSamples)
         {
-            if (offsetSamples < 0 || offsetSamples * channels + data.Length > this.data.Length)
+            if (!Fits(data, offsetSamples))
             {
                 return false;
             }
@@ -43,7 +43,7 @@ namespace UnityEngine
         /// </summary>
         public bool SetData(float[] data, int offsetSamples)
         {
-            if (offsetSamples < 0 || offsetSamples * channels + data.Length > this.data.Length)
+            if (!Fits(data, offsetSamples))
             {
                 return false;
             }
@@ -51,6 +51,9 @@ namespace UnityEngine
             Array.Copy(data, 0, this.data, offsetSamples * channels, data.Length);
             return true;
         }
+
+        private bool Fits(float[] data, int offsetSamples) =>
+            offsetSamples >= 0 && offsetSamples * channels + data.Length <= this.data.Length;
     }
 
     public class AudioSource : Behaviour
