@@ -71,10 +71,10 @@ namespace RalneLin.ResponsiveMelee
                 // while the output centre is divided by speed. For example, row 0 at speed 3.5
                 // lands at 7717.5/3.5 = 2205 samples.
                 int sourceCenter = (int)Math.Round(segments[s, 0] * 44100), outputCenter = (int)Math.Round(segments[s, 0] * 44100 / speed);
-                int fadeOut = (int)Math.Round(segments[s, 1] * 44100), fadeIn = (int)Math.Round(segments[s, 2] * 44100), hold = (int)Math.Round(segments[s, 3] * 44100);
+                int before = (int)Math.Round(segments[s, 1] * 44100), after = (int)Math.Round(segments[s, 2] * 44100), fade = (int)Math.Round(segments[s, 3] * 44100);
                 // Windows can overlap once they are moved together, so samples are added into the
                 // output rather than written over it.
-                for (int i = -fadeOut; i < fadeIn; i++)
+                for (int i = -before; i < after; i++)
                 {
                     int outputIndex = outputCenter + i;
                     // Samples that would fall outside the output buffer are dropped.
@@ -83,9 +83,9 @@ namespace RalneLin.ResponsiveMelee
                         continue;
                     }
                     // Progress rises from 0 to 1 over the first half of the span before the
-                    // centre, holds at 1, and falls toward 0 over the last hold samples of the
+                    // centre, holds at 1, and falls toward 0 over the last fade samples of the
                     // span after it. Whichever ramp is smaller wins.
-                    double progress = Math.Min(1, Math.Min((i + fadeOut) / (double)(fadeOut / 2 - 1), (fadeIn - i - 1) / (double)(hold - 1)));
+                    double progress = Math.Min(1, Math.Min((i + before) / (double)(before / 2 - 1), (after - i - 1) / (double)(fade - 1)));
                     // Squaring the sine of progress times pi/2 gives a smooth weight from 0 to 1
                     // at both edges, so a cut window starts and ends without a jump.
                     double weight = Math.Sin(progress * Math.PI / 2);
