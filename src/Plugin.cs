@@ -27,7 +27,7 @@ namespace RalneLin.ResponsiveMelee
     internal static class ReloadAudio
     {
         /// <summary>
-        /// Built once and shared by every character. It stays null while Load keeps rejecting the
+        /// Built once and shared by every character. It stays null while Build keeps rejecting the
         /// source, so each reload tries the build again.
         /// </summary>
         private static AudioClip clip;
@@ -38,7 +38,7 @@ namespace RalneLin.ResponsiveMelee
         /// makes Prefix fall back to the vanilla sound, when the clip isn't mono 44.1 kHz with
         /// 100000 to 104000 samples, when its data can't be read, or when SetData fails.
         /// </summary>
-        private static AudioClip Load(AudioClip original)
+        private static AudioClip Build(AudioClip original)
         {
             if (original == null || original.channels != 1 || original.frequency != 44100 || original.samples < 100000 || original.samples > 104000)
             {
@@ -144,7 +144,7 @@ namespace RalneLin.ResponsiveMelee
                 // playback settings to copy.
                 var original = Global.AudioManager.GetSoundSource(sound.Sounds[0]);
                 if (original == null) return true;
-                if (clip == null) clip = Load(original.clip);
+                if (clip == null) clip = Build(original.clip);
                 if (clip == null) return true;
                 // Cuts off any earlier retimed reload on this character before a new one is
                 // tracked.
